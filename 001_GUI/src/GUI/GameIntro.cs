@@ -4,7 +4,6 @@ using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Input;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Content;
-using Microsoft.Xna.Framework.Storage;
 
 namespace RoboEmpire
 {
@@ -48,7 +47,7 @@ namespace RoboEmpire
             c1 = (byte)MathHelper.Clamp(c1 - Math.Max(0, (Environment.TickCount - start - 3000)) / 8f, 0, 255);
             c2 = (byte)MathHelper.Clamp(c2 - Math.Max(0, (Environment.TickCount - start - 8000)) / 8f, 0, 255);
 
-            sb.Begin();
+            sb.Begin(SpriteSortMode.Deferred, BlendState.NonPremultiplied);
             sb.Draw(intro1, pos, new Color((byte)255, (byte)255, (byte)255, (byte)c1));
             sb.Draw(intro2, pos, new Color((byte)255, (byte)255, (byte)255, (byte)c2));
             sb.Draw(intro3, Vector2.Zero, new Color((byte)255, (byte)255, (byte)255, (byte)c3));

@@ -3,7 +3,6 @@ using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Input;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Content;
-using Microsoft.Xna.Framework.Storage;
 using Robo;
 
 namespace RoboEmpire
@@ -27,9 +26,9 @@ namespace RoboEmpire
 
         public void Initialize()
         {
-            LandLevel = new Texture2D(Program.xnaGame.graphics.GraphicsDevice, gCore.GameMap.MapWidth, gCore.GameMap.MapHeight, 1, ResourceUsage.None, SurfaceFormat.Color);
-            OwnerLevel = new Texture2D(Program.xnaGame.graphics.GraphicsDevice, gCore.GameMap.MapWidth, gCore.GameMap.MapHeight, 1, ResourceUsage.None, SurfaceFormat.Color);
-            UnitsLevel = new Texture2D(Program.xnaGame.graphics.GraphicsDevice, MINIMAP_SIZE, MINIMAP_SIZE, 1, ResourceUsage.None, SurfaceFormat.Color);
+            LandLevel = new Texture2D(Program.xnaGame.graphics.GraphicsDevice, gCore.GameMap.MapWidth, gCore.GameMap.MapHeight, false, SurfaceFormat.Color);
+            OwnerLevel = new Texture2D(Program.xnaGame.graphics.GraphicsDevice, gCore.GameMap.MapWidth, gCore.GameMap.MapHeight, false, SurfaceFormat.Color);
+            UnitsLevel = new Texture2D(Program.xnaGame.graphics.GraphicsDevice, MINIMAP_SIZE, MINIMAP_SIZE, false, SurfaceFormat.Color);
 
 
             int size = gCore.GameMap.MapWidth * gCore.GameMap.MapHeight;
@@ -66,7 +65,7 @@ namespace RoboEmpire
                 Data = new Color[MINIMAP_SIZE * MINIMAP_SIZE];
                 for (int j = 0; j < MINIMAP_SIZE; j++)
                     for (int i = 0; i < MINIMAP_SIZE; i++)
-                        Data[j * MINIMAP_SIZE + i] = Color.TransparentBlack;
+                        Data[j * MINIMAP_SIZE + i] = Color.Transparent;
 
                 //Buildings
                 for (int j = 0; j < gCore.PlayersCount; j++)
@@ -104,7 +103,7 @@ namespace RoboEmpire
                     {
                         int own = gCore.GameMap.Owner[i, j];
                         if (own == byte.MaxValue) // no owner
-                            Data[j * gCore.GameMap.MapWidth + i] = Color.TransparentBlack;
+                            Data[j * gCore.GameMap.MapWidth + i] = Color.Transparent;
                         else
                             Data[j * gCore.GameMap.MapWidth + i] = PlColor[own];
                     }

@@ -42,7 +42,7 @@ namespace RoboEmpire
             xnaGame = MyGame.xnaGame;
 
             // create a texture which stores the owner info
-            ownerTerrain = new Texture2D(Program.xnaGame.graphics.GraphicsDevice, w, h, 1, ResourceUsage.None, SurfaceFormat.Color);
+            ownerTerrain = new Texture2D(Program.xnaGame.graphics.GraphicsDevice, w, h, false, SurfaceFormat.Color);
         }
 
         // loads the content we need for rendering
@@ -229,7 +229,7 @@ namespace RoboEmpire
             TerrainVertex[] vertices = new TerrainVertex[w * h];
 
             if (vb == null)
-                vb = new VertexBuffer(xnaGame.graphics.GraphicsDevice, vertices.Length * TerrainVertex.SizeInBytes, ResourceUsage.WriteOnly);
+                vb = new VertexBuffer(xnaGame.graphics.GraphicsDevice, new VertexDeclaration(TerrainVertex.SizeInBytes, TerrainVertex.VertexElements), vertices.Length, BufferUsage.WriteOnly);
 
             for (int y = 0; y < h; y++)
             {
@@ -288,12 +288,12 @@ namespace RoboEmpire
                 }
             }
 
-            vb.SetData<TerrainVertex>(vertices, 0, vertices.Length, SetDataOptions.None);
+            vb.SetData<TerrainVertex>(vertices, 0, vertices.Length);
 
             // now we have to build the index buffer
             int[] indices = new int[(w - 1) * (h - 1) * 6];
             if (ib == null)
-                ib = new IndexBuffer(xnaGame.graphics.GraphicsDevice, indices.Length * sizeof(int), ResourceUsage.WriteOnly, IndexElementSize.ThirtyTwoBits);
+                ib = new IndexBuffer(xnaGame.graphics.GraphicsDevice, IndexElementSize.ThirtyTwoBits, indices.Length, BufferUsage.WriteOnly);
 
             int p = 0;
             for (int y = 0; y < h - 1; y++)
@@ -334,7 +334,7 @@ namespace RoboEmpire
                     }
 
                     // set the color in the owner texture
-                    ownerTerrain.SetData<Color>(0, new Rectangle(mp.x, mp.y, 1, 1), new Color[] { c }, 0, 1, SetDataOptions.None);
+                    ownerTerrain.SetData<Color>(0, new Rectangle(mp.x, mp.y, 1, 1), new Color[] { c }, 0, 1);
                 }
 
                 game.gMap.OwnerSetDirtyFields.Clear();
@@ -346,7 +346,7 @@ namespace RoboEmpire
         {
             GraphicsDevice device = xnaGame.graphics.GraphicsDevice;
 
-            device.RenderState.DepthBufferEnable = true;
+            device.DepthStencilState = DepthStencilState.Default;
 
             effect.CurrentTechnique = effect.Techniques["MultiTextured"];
 
@@ -370,23 +370,15 @@ namespace RoboEmpire
             effect.Parameters["xLightDirection"].SetValue(new Vector3(-0.5f, -1, -0.5f));
             effect.Parameters["xAmbient"].SetValue(0.4f);
 
-            effect.Begin();
-
             foreach (EffectPass pass in effect.CurrentTechnique.Passes)
             {
-                pass.Begin();
+                pass.Apply();
 
-                device.RenderState.CullMode = CullMode.None;
-                device.RenderState.FillMode = FillMode.Solid;
-                device.VertexDeclaration = new VertexDeclaration(device, TerrainVertex.VertexElements);
-                device.Vertices[0].SetSource(vb, 0, TerrainVertex.SizeInBytes);
+                device.RasterizerState = RasterizerState.CullNone;
+                device.SetVertexBuffer(vb);
                 device.Indices = ib;
                 device.DrawIndexedPrimitives(PrimitiveType.TriangleList, 0, 0, w * h, 0, (w - 1) * (h - 1) * 2);
-
-                pass.End();
             }
-
-            effect.End();
         }
     }
 }

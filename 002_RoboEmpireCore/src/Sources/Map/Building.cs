@@ -28,7 +28,8 @@ namespace Robo
             Nothing,
             Rockets,
             MachineGun,
-            EngineerKit
+            EngineerKit,
+            None = Nothing, NONE = Nothing, Bullet = MachineGun, GUN = MachineGun, Laser = Rockets, ROCKET = Rockets, ENGINEER = EngineerKit
         }
         /// <summary>
         /// Уровень мотора робота.
@@ -395,6 +396,7 @@ namespace Robo
             /// Строение, которое обнавляет роботов.
             /// </summary>
             RobotUpdater,
+            BUILDING = RobotFactory, MINIBUILDING = RobotUpdater, MineralsMachine = RobotUpdater
         };
 
         protected override void RemoveFromMainCollection()

@@ -12,7 +12,8 @@ namespace Robo
         {
             PlayerWin,
             PlayerLose,
-            Game
+            Game,
+            WINLOSESTATE_GAME = Game, WINLOSESTATE_WIN = PlayerWin, WINLOSESTATE_LOSE = PlayerLose
         }
 
         public WinLoseStateEnum WinLoseState = WinLoseStateEnum.Game;

@@ -94,7 +94,7 @@ namespace Robo
 
         public override void Draw(SpriteBatch sb)
         {
-            sb.Begin(SpriteBlendMode.Additive);
+            sb.Begin(SpriteSortMode.Deferred, BlendState.Additive);
             for (int i = 0; i < sprites.Length; i++)
             {
                 Vector3 pos2 = graphicsDevice.Viewport.Project(sprites[i].position, proj, view, world);
