@@ -209,6 +209,7 @@ namespace RoboEmpire {
                     this.ShowEndScreen = false;
                 }
                 else if (ks.IsKeyDown(Keys.Enter) && !this.ShowEndScreenDwn && this.ShowEndScreen) {
+                    this.ShowEndScreen = false;
                     ((GameMenu)xnaGame.menu).BackToMenu();
                     xnaGame.state = GameState.Menu;
                 }
@@ -703,6 +704,7 @@ namespace RoboEmpire {
                     }
                     if (this.guiSubSel1 == 1) {
                         this.selectedBuilding.u.HandLeftType = Robo.UpgradeStruc.UpgradeHandType.NONE;
+                        this.selectedBuilding.u.HandLeftLevel = 0;
                     }
                 }
                 else if (y > 608 && y < 608 + this.gui_sub.Height) {
