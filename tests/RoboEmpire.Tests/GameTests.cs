@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using System.Reflection;
 using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
 using Robo;
 using Xunit;
@@ -50,6 +51,7 @@ namespace RoboEmpire.Tests
                 Assert.Equal(1024, XnaGame.GraphicsDevice.PresentationParameters.BackBufferWidth);
                 Assert.Equal(768, XnaGame.GraphicsDevice.PresentationParameters.BackBufferHeight);
                 var g = (MyGame)XnaGame.game;
+                Assert.All(g.robot.Concat(g.building.Cast<Model>()).Concat(new[] { g.vulcano, g.arrow, g.rocket, g.garbage }), m => Assert.NotEmpty(m.Meshes));
                 Assert.NotNull(g.selector.Meshes["yes"]);
                 Assert.NotNull(g.selector.Meshes["no"]);
                 Assert.NotNull(GameMenu.fVerdana14);
@@ -268,6 +270,7 @@ namespace RoboEmpire.Tests
                 Select(g, f);
                 g.MouseLeftDown(50, 530);
                 Assert.Empty(g.gCore.buildings[0]);
+                Assert.True(g.gCore.CheckAccess(f.PosX, f.PosY));
                 Frame();
                 Assert.Equal(GameCore.WinLoseStateEnum.PlayerLose, g.gCore.WinLoseState);
             });

@@ -372,6 +372,7 @@ namespace Robo
         {
             ParticleSystem.Particles.Add(new Explosion(new Vector3(PosX, 0, PosY), 1,
                 0));
+            DestroyBuilding();
             DeleteAllNodes();
             base.Dispose();
         }
