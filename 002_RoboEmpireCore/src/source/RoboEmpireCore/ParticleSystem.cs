@@ -98,7 +98,7 @@ namespace Robo
             for (int i = 0; i < sprites.Length; i++)
             {
                 Vector3 pos2 = graphicsDevice.Viewport.Project(sprites[i].position, proj, view, world);
-                if (pos2.X < 0 || pos2.Y < 0 || pos2.X >= 800 || pos2.Y >= 600) continue;
+                if (pos2.X < 0 || pos2.Y < 0 || pos2.X >= graphicsDevice.Viewport.Width || pos2.Y >= graphicsDevice.Viewport.Height) continue;
                 float scale = (16 + (float)Math.Sqrt(((float)ElapsedTime / (float)Ttl)) * 512) / (size * 3 + 1);
                 byte col = (byte)(176 - scale / 3);
                 byte colC = (byte)(Math.Min(col * 4, 255 ));
