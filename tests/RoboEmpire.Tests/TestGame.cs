@@ -96,13 +96,6 @@ namespace RoboEmpire.Tests
             return new Point((int)s.X, (int)s.Y);
         }
 
-        // the mouse moved to the screen point (x, y) of the game's panels
-        public static void MouseAt(int x, int y)
-        {
-            Mouse.SetPosition(x, y);
-            Frame(0);
-        }
-
         // the frame as drawn, read back from a render target
         public static Color[] Screenshot()
         {
