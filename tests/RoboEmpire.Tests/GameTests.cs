@@ -18,8 +18,7 @@ namespace RoboEmpire.Tests
             return g.gCore.buildings[team].Values.First();
         }
 
-        // a free flat field on the screen near the player's factory, made the player's own 7x7 around it,
-        // so that a building fits where the mouse picks it (picking is off by up to a field)
+        // a free flat field on the screen near the player's factory, made the player's own 5x5 around it
         static Point OwnFreePlace(MyGame g)
         {
             Building f = Factory(g);
@@ -27,11 +26,11 @@ namespace RoboEmpire.Tests
                 .OrderBy(p => Math.Abs(p.X - f.PosX) + Math.Abs(p.Y - f.PosY)).First(p =>
                 {
                     Vector3 s = XnaGame.GraphicsDevice.Viewport.Project(new Vector3(p.X, 0, p.Y), XnaGame.proj, XnaGame.view, XnaGame.world);
-                    return s.X > 250 && s.X < 950 && s.Y > 50 && s.Y < 480 && Enumerable.Range(0, 49).All(n =>
-                        g.gCore.CheckAccess(p.X + n % 7 - 3, p.Y + n / 7 - 3) && !g.gMap.CheckForMinerals(p.X + n % 7 - 3, p.Y + n / 7 - 3));
+                    return s.X > 250 && s.X < 950 && s.Y > 50 && s.Y < 480 && Enumerable.Range(0, 25).All(n =>
+                        g.gCore.CheckAccess(p.X + n % 5 - 2, p.Y + n / 5 - 2) && !g.gMap.CheckForMinerals(p.X + n % 5 - 2, p.Y + n / 5 - 2));
                 });
-            for (int n = 0; n < 49; n++)
-                g.gMap.OwnerSet(place.X + n % 7 - 3, place.Y + n / 7 - 3, 0);
+            for (int n = 0; n < 25; n++)
+                g.gMap.OwnerSet(place.X + n % 5 - 2, place.Y + n / 5 - 2, 0);
             return place;
         }
 
