@@ -174,6 +174,13 @@ namespace RoboEmpire.Tests
                 Assert.True(Math.Abs(path[i].x - path[i - 1].x) <= 1 && Math.Abs(path[i].y - path[i - 1].y) <= 1);
             }
             Assert.Null(gc.GameMap.FindPath(new MapPosition(20, 25), new MapPosition(30, 25)));
+
+            // the detour around a single wall field ends at the field behind it
+            gc = NewCore();
+            gc.GameMap.Access[30, 25] = false;
+            gc.GameMap.PrepareMap();
+            Assert.Equal(new[] { new MapPosition(29, 25), new MapPosition(30, 24), new MapPosition(31, 25) },
+                gc.GameMap.FindGoAround(new MapPosition(29, 25), new MapPosition(31, 25)));
         }
 
         [Fact]
@@ -215,6 +222,8 @@ namespace RoboEmpire.Tests
         public void NodeGivesJobsRegionByRegionUntilAllItsLandIsOwned()
         {
             GameCore gc = NewCore();
+            foreach (MapPosition wall in new[] { new MapPosition(32, 30), new MapPosition(34, 30), new MapPosition(33, 29), new MapPosition(33, 31) })
+                gc.GameMap.Access[wall.x, wall.y] = false;
             var node = new Node(gc, 0);
             node.PosSet(30, 30);
             Assert.Equal(new MapPosition(30, 30), node.GetJobForLazyRobot(new MapPosition(25, 30)));
@@ -228,6 +237,21 @@ namespace RoboEmpire.Tests
             Own(gc, 0, 17, 17, 43, 43);
             Assert.Equal(Node.RegionsCount - 1, node.ReachedRegion);
             Assert.Null(node.GetJobForLazyRobot(new MapPosition(25, 30)));
+
+            // the field walled in on four sides is no job, even when the enemy takes it
+            gc.GameMap.OwnerSet(33, 30, 1);
+            Assert.Null(node.GetJobForLazyRobot(new MapPosition(25, 30)));
+
+            // the land of a building destroyed near the node, also as an IDisposable, is reachable again
+            gc = NewCore();
+            IDisposable building = Build(gc, 1, 36, 30);
+            node = new Node(gc, 0);
+            node.PosSet(30, 30);
+            int field = Enumerable.Range(0, Node.RegionsX.Length).First(i => Node.RegionsX[i] == 6 && Node.RegionsY[i] == 0);
+            Assert.False(node.RegionAviable[field]);
+            building.Dispose();
+            Assert.True(gc.CheckAccess(36, 30));
+            Assert.True(node.RegionAviable[field]);
         }
 
         [Fact]

@@ -372,8 +372,9 @@ namespace Robo
                             int dir = map[b.x, b.y] + 1;
                             MapPosition[] newPath = new MapPosition[dir - 2];
                             newPath[dir - 3] = end;
+                            newPath[dir - 4] = b;
 
-                            for (int i = dir; i > 3; i--)
+                            for (int i = dir - 2; i > 3; i--)
                             {
                                 bool found = false;
                                 for (int x2 = Math.Max(0, b.x - 1); x2 <= Math.Min(w - 1, b.x + 1) && !found; x2++)

@@ -54,7 +54,7 @@ namespace Robo
         protected abstract void SectorRemove(int SectorX, int SectorY);
         protected abstract void RemoveFromMainCollection();
 
-        public void Dispose()
+        public virtual void Dispose()
         {
             if (IsDisposed) return;
             IsDisposed = true;

@@ -368,7 +368,7 @@ namespace Robo
             }
         }
 
-        public void Dispose()
+        public override void Dispose()
         {
             ParticleSystem.Particles.Add(new Explosion(new Vector3(PosX, 0, PosY), 1,
                 0));

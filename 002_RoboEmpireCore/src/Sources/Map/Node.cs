@@ -224,16 +224,16 @@ namespace Robo.Nodes
                 return false;
 
 	        // Проверяем не одна ли тайла делает закрытый регион (невозможно дойти до них)
-	        if (IsInAviableArray(rgx + 1, rgy) != -1)
+	        if (IsInAviableArray(rgx + 1, rgy) != -1 && gc.CheckAccess(totalX + 1, totalY))
 		        return true;
-	        if (IsInAviableArray(rgx - 1, rgy) != -1)
+	        if (IsInAviableArray(rgx - 1, rgy) != -1 && gc.CheckAccess(totalX - 1, totalY))
 		        return true;
-	        if (IsInAviableArray(rgx, rgy + 1) != -1)
+	        if (IsInAviableArray(rgx, rgy + 1) != -1 && gc.CheckAccess(totalX, totalY + 1))
 		        return true;
-	        if (IsInAviableArray(rgx, rgy - 1) != -1)
+	        if (IsInAviableArray(rgx, rgy - 1) != -1 && gc.CheckAccess(totalX, totalY - 1))
 		        return true;
 
-	        // Если рядом нет тайлов из регионов, то считаем тайл не достижимым.
+	        // Если рядом нет проходимых тайлов из регионов, то считаем тайл не достижимым.
 	        return false;
         }
 
@@ -422,8 +422,8 @@ namespace Robo.Nodes
             for (int i = -1; i <= 1; i++)
                 for (int j = -1; j <= 1; j++)
                 {
-                    if (RegionsSearch.TryGetValue((i + PosX) * 1000 + 
-                        (j + PosY), out reg))
+                    if (RegionsSearch.TryGetValue((i + PosX - this.PosX) * 1000 + 
+                        (j + PosY - this.PosY), out reg))
                     {
                         falseValue = true;
                     }
