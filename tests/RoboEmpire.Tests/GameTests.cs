@@ -138,6 +138,16 @@ namespace RoboEmpire.Tests
                 };
                 Assert.True(pixel(f.PosX + 2.5f).B > pixel(f.PosX + 2.5f).G);
                 Assert.True(pixel(f.PosX + 3.5f).B < pixel(f.PosX + 3.5f).G);
+
+                // the light falls on flat land from above: it is drawn lighter than its grass, not darker
+                var grass = new Color[1];
+                XnaGame.Content.Load<Texture2D>(@"Textures\grass").GetData(0, new Rectangle(0, 0, 1, 1), grass, 0, 1);
+                Vector3 flat = Enumerable.Range(0, 25 * 25).Select(i => new Point(f.PosX + i % 25 - 12, f.PosY + i / 25 - 12))
+                    .Where(p => Enumerable.Range(0, 36).All(n => g.gCore.CheckAccess(p.X + n % 6 - 2, p.Y + n / 6 - 2) && g.gMap.Owner[p.X + n % 6 - 2, p.Y + n / 6 - 2] == 255)
+                        && !g.garbagePos.Any(t => Math.Abs(t.x - p.X) < 4 && Math.Abs(t.y - p.Y) < 4) && !g.gMap.MineralsSources.Any(m => Math.Abs(m.x - p.X) < 4 && Math.Abs(m.y - p.Y) < 4))
+                    .Select(p => XnaGame.GraphicsDevice.Viewport.Project(new Vector3(p.X + 0.5f, 0, p.Y + 0.5f), XnaGame.proj, XnaGame.view, XnaGame.world))
+                    .First(v => v.X > 250 && v.X < 950 && v.Y > 50 && v.Y < 480 && Math.Abs(v.X - Mouse.GetState().X) + Math.Abs(v.Y - Mouse.GetState().Y) > 40);
+                Assert.True(screen[(int)flat.Y * RoboGame.width + (int)flat.X].G > grass[0].G);
             });
         }
 

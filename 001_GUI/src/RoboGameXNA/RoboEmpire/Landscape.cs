@@ -280,8 +280,8 @@ namespace RoboEmpire
             {
                 for (int x = 1; x < w - 1; x++)
                 {
-                    Vector3 v1 = new Vector3((vertices[(x - 1) + y * h].Position.Y - vertices[(x + 1) + y * h].Position.Y) / 2, 0, 1);
-                    Vector3 v2 = new Vector3(0, (vertices[x + (y - 1) * h].Position.Y - vertices[x + (y + 1) * h].Position.Y) / 2, 1);
+                    Vector3 v1 = new Vector3((vertices[(x - 1) + y * h].Position.Y - vertices[(x + 1) + y * h].Position.Y) / 2, 0.5f, 0);
+                    Vector3 v2 = new Vector3(0, 0.5f, (vertices[x + (y - 1) * h].Position.Y - vertices[x + (y + 1) * h].Position.Y) / 2);
 
                     vertices[x + y * h].Normal = (v1 + v2);
                     vertices[x + y * h].Normal.Normalize();
