@@ -9,7 +9,7 @@ using Xunit;
 
 namespace RoboEmpire.Tests
 {
-    // The rules of 002_RoboEmpireCore on a flat map without the game screen.
+    // The rules of RoboEmpireCore on a flat map without the game screen.
     public class CoreTests
     {
         static GameCore NewCore(int maxBuildings = 100)
