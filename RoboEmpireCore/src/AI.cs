@@ -66,8 +66,8 @@ namespace Robo
                             if (rnd.Next(10, 20) == 16) build.Value.u.ArmorLevel = rnd.Next(Math.Min(3, gc.minerals[Team] / 500), 4);
                             if (rnd.Next(10, 20) == 17) build.Value.u.HandRightLevel = rnd.Next(Math.Min(3, gc.minerals[Team] / 500), 4);
                             if (rnd.Next(10, 20) == 18) build.Value.u.HandLeftLevel = rnd.Next(Math.Min(3, gc.minerals[Team] / 500), 4);
-                            build.Value.u.HandRightType = build.Value.u.HandRightLevel == 0 ? UpgradeStruc.UpgradeHandType.None : UpgradeStruc.UpgradeHandType.Bullet;
-                            build.Value.u.HandLeftType = build.Value.u.HandLeftLevel == 0 ? UpgradeStruc.UpgradeHandType.None : UpgradeStruc.UpgradeHandType.Laser;
+                            build.Value.u.HandRightType = build.Value.u.HandRightLevel == 0 ? UpgradeStruc.UpgradeHandType.Nothing : UpgradeStruc.UpgradeHandType.MachineGun;
+                            build.Value.u.HandLeftType = build.Value.u.HandLeftLevel == 0 ? UpgradeStruc.UpgradeHandType.Nothing : UpgradeStruc.UpgradeHandType.Rockets;
 
                             if (rnd.Next(10, 40-Math.Min(20,gc.buildings[Team].Count*3)) == 15)
                             {
@@ -87,7 +87,7 @@ namespace Robo
                                                 if (Building.CheckIfPlaceCorrect(gc, i, j, Team))
                                                 {
                                                     gc.minerals[Team] -= GameCore.CostBuilding2;
-                                                    Building newBuilding = new Building(gc, Team, rnd.NextDouble() * 100 > 40 ? Building.EnumBuildingType.RobotFactory : Building.EnumBuildingType.MineralsMachine);
+                                                    Building newBuilding = new Building(gc, Team, rnd.NextDouble() * 100 > 40 ? Building.EnumBuildingType.RobotFactory : Building.EnumBuildingType.RobotUpdater);
                                                     gc.buildings[Team].Add(newBuilding.UniqueIndex, newBuilding);
                                                     newBuilding.PosSet(i, j);
 

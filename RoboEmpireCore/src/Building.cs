@@ -28,8 +28,7 @@ namespace Robo
             Nothing,
             Rockets,
             MachineGun,
-            EngineerKit,
-            None = Nothing, NONE = Nothing, Bullet = MachineGun, GUN = MachineGun, Laser = Rockets, ROCKET = Rockets, ENGINEER = EngineerKit
+            EngineerKit
         }
         /// <summary>
         /// Уровень мотора робота.
@@ -397,7 +396,6 @@ namespace Robo
             /// Строение, которое обнавляет роботов.
             /// </summary>
             RobotUpdater,
-            BUILDING = RobotFactory, MINIBUILDING = RobotUpdater, MineralsMachine = RobotUpdater
         };
 
         protected override void RemoveFromMainCollection()

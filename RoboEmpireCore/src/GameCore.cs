@@ -12,8 +12,7 @@ namespace Robo
         {
             PlayerWin,
             PlayerLose,
-            Game,
-            WINLOSESTATE_GAME = Game, WINLOSESTATE_WIN = PlayerWin, WINLOSESTATE_LOSE = PlayerLose
+            Game
         }
 
         public WinLoseStateEnum WinLoseState = WinLoseStateEnum.Game;

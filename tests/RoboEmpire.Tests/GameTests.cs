@@ -195,7 +195,7 @@ namespace RoboEmpire.Tests
                 Hold(Keys.B);
                 Frame();
                 Hold();
-                Assert.False(g.BuildAtCursor(Building.EnumBuildingType.MINIBUILDING, 0));
+                Assert.False(g.BuildAtCursor(Building.EnumBuildingType.RobotUpdater, 0));
                 g.gCore.minerals[0] = 100;
                 g.MouseRightDown(p.X, p.Y);
                 place = OwnFreePlace(g);

@@ -84,7 +84,7 @@ namespace RoboEmpire {
                     posY = r.Next(this.gMap.MapHeight / 2) + this.gMap.MapHeight / 4;
                 }
 
-                Robo.Building bld = new Robo.Building(gCore, i, Robo.Building.EnumBuildingType.BUILDING);
+                Robo.Building bld = new Robo.Building(gCore, i, Robo.Building.EnumBuildingType.RobotFactory);
                 this.gCore.buildings[bld.Team].Add(bld.UniqueIndex, bld);
                 bld.PosSet(posX, posY);
 
@@ -280,10 +280,10 @@ namespace RoboEmpire {
             mouseX = ms.X;
             mouseY = ms.Y;
 
-            if (this.gCore.WinLoseState == Robo.GameCore.WinLoseStateEnum.WINLOSESTATE_GAME && !this.ShowEndScreen) {
+            if (this.gCore.WinLoseState == Robo.GameCore.WinLoseStateEnum.Game && !this.ShowEndScreen) {
                 if (ks.IsKeyDown(Keys.A)) {
                     this.bldMode = true;
-                    this.bldType = Robo.Building.EnumBuildingType.BUILDING;
+                    this.bldType = Robo.Building.EnumBuildingType.RobotFactory;
 
                     this.selectedBuilding = null;
                     this.selectedRobot = null;
@@ -291,7 +291,7 @@ namespace RoboEmpire {
                 }
                 if (ks.IsKeyDown(Keys.B)) {
                     this.bldMode = true;
-                    this.bldType = Robo.Building.EnumBuildingType.MINIBUILDING;
+                    this.bldType = Robo.Building.EnumBuildingType.RobotUpdater;
 
                     this.selectedBuilding = null;
                     this.selectedRobot = null;
@@ -391,11 +391,11 @@ namespace RoboEmpire {
             }
 
             sb.Begin();
-            if (this.gCore.WinLoseState != Robo.GameCore.WinLoseStateEnum.WINLOSESTATE_GAME) {
-                if (this.gCore.WinLoseState == Robo.GameCore.WinLoseStateEnum.WINLOSESTATE_WIN) {
+            if (this.gCore.WinLoseState != Robo.GameCore.WinLoseStateEnum.Game) {
+                if (this.gCore.WinLoseState == Robo.GameCore.WinLoseStateEnum.PlayerWin) {
                     sb.Draw(this.scr_win, Vector2.Zero, Color.White);
                 }
-                if (this.gCore.WinLoseState == Robo.GameCore.WinLoseStateEnum.WINLOSESTATE_LOSE) {
+                if (this.gCore.WinLoseState == Robo.GameCore.WinLoseStateEnum.PlayerLose) {
                     sb.Draw(this.scr_lose, Vector2.Zero, Color.White);
                 }
             }
@@ -414,7 +414,7 @@ namespace RoboEmpire {
                 sb.Draw(this.guiBottom, new Vector2(panelXposun, RoboGame.height - this.guiBottom.Height + this.panelPosunY), Color.White);
 
                 if (this.bldMode) {
-                    if (this.bldType == Robo.Building.EnumBuildingType.BUILDING) {
+                    if (this.bldType == Robo.Building.EnumBuildingType.RobotFactory) {
                         sb.Draw(this.guiBuild2, new Vector2(0, 216), Color.White);
                         sb.DrawString(GameMenu.fVerdana10, string.Format("Stavění:"), new Vector2(10, 340), Color.White);
                         sb.DrawString(GameMenu.fVerdana14, string.Format("Továrna"), new Vector2(10, 360), Color.White);
@@ -467,7 +467,7 @@ namespace RoboEmpire {
                     this.RenderRobotGUI(this.selectedBuilding.u, sb, this.selectedBuilding.Team==0);
 
                     sb.DrawString(GameMenu.fVerdana10, string.Format("Je označena:"), new Vector2(10, 340), Color.White);
-                    sb.DrawString(GameMenu.fVerdana14, string.Format(this.selectedBuilding.BuildingType == Robo.Building.EnumBuildingType.BUILDING ? "Továrna" : "Malá továrna"), new Vector2(10, 360), TeamColor[this.selectedBuilding.Team]);
+                    sb.DrawString(GameMenu.fVerdana14, string.Format(this.selectedBuilding.BuildingType == Robo.Building.EnumBuildingType.RobotFactory ? "Továrna" : "Malá továrna"), new Vector2(10, 360), TeamColor[this.selectedBuilding.Team]);
 
                     if (this.selectedBuilding.Team == 0) {
                         if (this.selectedBuilding.RobotsToCreate == 0) {
@@ -512,23 +512,23 @@ namespace RoboEmpire {
                             case "body1": show = entity.u.ArmorLevel <= 2; break;
                             case "body2": show = entity.u.ArmorLevel > 2; break;
 
-                            case "hand_l_empty": show = entity.u.HandLeftType == Robo.UpgradeStruc.UpgradeHandType.NONE; break;
-                            case "hand_r_empty": show = entity.u.HandRightType == Robo.UpgradeStruc.UpgradeHandType.NONE; break;
+                            case "hand_l_empty": show = entity.u.HandLeftType == Robo.UpgradeStruc.UpgradeHandType.Nothing; break;
+                            case "hand_r_empty": show = entity.u.HandRightType == Robo.UpgradeStruc.UpgradeHandType.Nothing; break;
 
-                            case "hand_l_gun1": show = entity.u.HandLeftType == Robo.UpgradeStruc.UpgradeHandType.GUN && entity.u.HandLeftLevel <= 2; break;
-                            case "hand_r_gun1": show = entity.u.HandRightType == Robo.UpgradeStruc.UpgradeHandType.GUN && entity.u.HandRightLevel <= 2; break;
-                            case "hand_l_gun2": show = entity.u.HandLeftType == Robo.UpgradeStruc.UpgradeHandType.GUN && entity.u.HandLeftLevel > 2; break;
-                            case "hand_r_gun2": show = entity.u.HandRightType == Robo.UpgradeStruc.UpgradeHandType.GUN && entity.u.HandRightLevel > 2; break;
+                            case "hand_l_gun1": show = entity.u.HandLeftType == Robo.UpgradeStruc.UpgradeHandType.MachineGun && entity.u.HandLeftLevel <= 2; break;
+                            case "hand_r_gun1": show = entity.u.HandRightType == Robo.UpgradeStruc.UpgradeHandType.MachineGun && entity.u.HandRightLevel <= 2; break;
+                            case "hand_l_gun2": show = entity.u.HandLeftType == Robo.UpgradeStruc.UpgradeHandType.MachineGun && entity.u.HandLeftLevel > 2; break;
+                            case "hand_r_gun2": show = entity.u.HandRightType == Robo.UpgradeStruc.UpgradeHandType.MachineGun && entity.u.HandRightLevel > 2; break;
 
-                            case "hand_l_rocket1": show = entity.u.HandLeftType == Robo.UpgradeStruc.UpgradeHandType.ROCKET && entity.u.HandLeftLevel <= 2; break;
-                            case "hand_r_rocket1": show = entity.u.HandRightType == Robo.UpgradeStruc.UpgradeHandType.ROCKET && entity.u.HandRightLevel <= 2; break;
-                            case "hand_l_rocket2": show = entity.u.HandLeftType == Robo.UpgradeStruc.UpgradeHandType.ROCKET && entity.u.HandLeftLevel > 2; break;
-                            case "hand_r_rocket2": show = entity.u.HandRightType == Robo.UpgradeStruc.UpgradeHandType.ROCKET && entity.u.HandRightLevel > 2; break;
+                            case "hand_l_rocket1": show = entity.u.HandLeftType == Robo.UpgradeStruc.UpgradeHandType.Rockets && entity.u.HandLeftLevel <= 2; break;
+                            case "hand_r_rocket1": show = entity.u.HandRightType == Robo.UpgradeStruc.UpgradeHandType.Rockets && entity.u.HandRightLevel <= 2; break;
+                            case "hand_l_rocket2": show = entity.u.HandLeftType == Robo.UpgradeStruc.UpgradeHandType.Rockets && entity.u.HandLeftLevel > 2; break;
+                            case "hand_r_rocket2": show = entity.u.HandRightType == Robo.UpgradeStruc.UpgradeHandType.Rockets && entity.u.HandRightLevel > 2; break;
 
-                            case "hand_l_eng1": show = entity.u.HandLeftType == Robo.UpgradeStruc.UpgradeHandType.ENGINEER && entity.u.HandLeftLevel <= 2; break;
-                            case "hand_r_eng1": show = entity.u.HandRightType == Robo.UpgradeStruc.UpgradeHandType.ENGINEER && entity.u.HandRightLevel <= 2; break;
-                            case "hand_l_eng2": show = entity.u.HandLeftType == Robo.UpgradeStruc.UpgradeHandType.ENGINEER && entity.u.HandLeftLevel > 2; break;
-                            case "hand_r_eng2": show = entity.u.HandRightType == Robo.UpgradeStruc.UpgradeHandType.ENGINEER && entity.u.HandRightLevel > 2; break;
+                            case "hand_l_eng1": show = entity.u.HandLeftType == Robo.UpgradeStruc.UpgradeHandType.EngineerKit && entity.u.HandLeftLevel <= 2; break;
+                            case "hand_r_eng1": show = entity.u.HandRightType == Robo.UpgradeStruc.UpgradeHandType.EngineerKit && entity.u.HandRightLevel <= 2; break;
+                            case "hand_l_eng2": show = entity.u.HandLeftType == Robo.UpgradeStruc.UpgradeHandType.EngineerKit && entity.u.HandLeftLevel > 2; break;
+                            case "hand_r_eng2": show = entity.u.HandRightType == Robo.UpgradeStruc.UpgradeHandType.EngineerKit && entity.u.HandRightLevel > 2; break;
                         }
 
                         if (show) {
@@ -568,24 +568,24 @@ namespace RoboEmpire {
                 sb.Draw(this.guiUpgrades[2], loc, Color.White);
             }
 
-            if (up.HandLeftType == Robo.UpgradeStruc.UpgradeHandType.GUN && up.HandLeftLevel <= 2) {
+            if (up.HandLeftType == Robo.UpgradeStruc.UpgradeHandType.MachineGun && up.HandLeftLevel <= 2) {
                 sb.Draw(guiUpgrades[5], loc, Color.White);
             }
-            if (up.HandLeftType == Robo.UpgradeStruc.UpgradeHandType.GUN && up.HandLeftLevel > 2) {
+            if (up.HandLeftType == Robo.UpgradeStruc.UpgradeHandType.MachineGun && up.HandLeftLevel > 2) {
                 sb.Draw(guiUpgrades[7], loc, Color.White);
             }
 
-            if (up.HandLeftType == Robo.UpgradeStruc.UpgradeHandType.ROCKET && up.HandLeftLevel <= 2) {
+            if (up.HandLeftType == Robo.UpgradeStruc.UpgradeHandType.Rockets && up.HandLeftLevel <= 2) {
                 sb.Draw(guiUpgrades[9], loc, Color.White);
             }
-            if (up.HandLeftType == Robo.UpgradeStruc.UpgradeHandType.ROCKET && up.HandLeftLevel > 2) {
+            if (up.HandLeftType == Robo.UpgradeStruc.UpgradeHandType.Rockets && up.HandLeftLevel > 2) {
                 sb.Draw(guiUpgrades[11], loc, Color.White);
             }
 
-            if (up.HandLeftType == Robo.UpgradeStruc.UpgradeHandType.ENGINEER && up.HandLeftLevel <= 2) {
+            if (up.HandLeftType == Robo.UpgradeStruc.UpgradeHandType.EngineerKit && up.HandLeftLevel <= 2) {
                 sb.Draw(guiUpgrades[13], loc, Color.White);
             }
-            if (up.HandLeftType == Robo.UpgradeStruc.UpgradeHandType.ENGINEER && up.HandLeftLevel > 2) {
+            if (up.HandLeftType == Robo.UpgradeStruc.UpgradeHandType.EngineerKit && up.HandLeftLevel > 2) {
                 sb.Draw(guiUpgrades[15], loc, Color.White);
             }
 
@@ -596,24 +596,24 @@ namespace RoboEmpire {
                 sb.Draw(this.guiUpgrades[4], loc, Color.White);
             }
 
-            if (up.HandRightType == Robo.UpgradeStruc.UpgradeHandType.GUN && up.HandRightLevel <= 2) {
+            if (up.HandRightType == Robo.UpgradeStruc.UpgradeHandType.MachineGun && up.HandRightLevel <= 2) {
                 sb.Draw(guiUpgrades[6], loc, Color.White);
             }
-            if (up.HandRightType == Robo.UpgradeStruc.UpgradeHandType.GUN && up.HandRightLevel > 2) {
+            if (up.HandRightType == Robo.UpgradeStruc.UpgradeHandType.MachineGun && up.HandRightLevel > 2) {
                 sb.Draw(guiUpgrades[8], loc, Color.White);
             }
 
-            if (up.HandRightType == Robo.UpgradeStruc.UpgradeHandType.ROCKET && up.HandRightLevel <= 2) {
+            if (up.HandRightType == Robo.UpgradeStruc.UpgradeHandType.Rockets && up.HandRightLevel <= 2) {
                 sb.Draw(guiUpgrades[10], loc, Color.White);
             }
-            if (up.HandRightType == Robo.UpgradeStruc.UpgradeHandType.ROCKET && up.HandRightLevel > 2) {
+            if (up.HandRightType == Robo.UpgradeStruc.UpgradeHandType.Rockets && up.HandRightLevel > 2) {
                 sb.Draw(guiUpgrades[12], loc, Color.White);
             }
 
-            if (up.HandRightType == Robo.UpgradeStruc.UpgradeHandType.ENGINEER && up.HandRightLevel <= 2) {
+            if (up.HandRightType == Robo.UpgradeStruc.UpgradeHandType.EngineerKit && up.HandRightLevel <= 2) {
                 sb.Draw(guiUpgrades[14], loc, Color.White);
             }
-            if (up.HandRightType == Robo.UpgradeStruc.UpgradeHandType.ENGINEER && up.HandRightLevel > 2) {
+            if (up.HandRightType == Robo.UpgradeStruc.UpgradeHandType.EngineerKit && up.HandRightLevel > 2) {
                 sb.Draw(guiUpgrades[16], loc, Color.White);
             }
 
@@ -665,18 +665,18 @@ namespace RoboEmpire {
                 if (y > 563 && y < 563 + this.gui_sub.Height) {
                     this.guiSubSel1 = 0;
                     switch (this.selectedBuilding.u.HandRightType) {
-                        case Robo.UpgradeStruc.UpgradeHandType.GUN: this.guiSubSel2 = 1; break;
-                        case Robo.UpgradeStruc.UpgradeHandType.ROCKET: this.guiSubSel2 = 2; break;
-                        case Robo.UpgradeStruc.UpgradeHandType.ENGINEER: this.guiSubSel2 = 3; break;
+                        case Robo.UpgradeStruc.UpgradeHandType.MachineGun: this.guiSubSel2 = 1; break;
+                        case Robo.UpgradeStruc.UpgradeHandType.Rockets: this.guiSubSel2 = 2; break;
+                        case Robo.UpgradeStruc.UpgradeHandType.EngineerKit: this.guiSubSel2 = 3; break;
                         default: this.guiSubSel2 = 0; break;
                     }
                 }
                 else if (y > 608 && y < 608 + this.gui_sub.Height) {
                     this.guiSubSel1 = 1;
                     switch (this.selectedBuilding.u.HandLeftType) {
-                        case Robo.UpgradeStruc.UpgradeHandType.GUN: this.guiSubSel2 = 1; break;
-                        case Robo.UpgradeStruc.UpgradeHandType.ROCKET: this.guiSubSel2 = 2; break;
-                        case Robo.UpgradeStruc.UpgradeHandType.ENGINEER: this.guiSubSel2 = 3; break;
+                        case Robo.UpgradeStruc.UpgradeHandType.MachineGun: this.guiSubSel2 = 1; break;
+                        case Robo.UpgradeStruc.UpgradeHandType.Rockets: this.guiSubSel2 = 2; break;
+                        case Robo.UpgradeStruc.UpgradeHandType.EngineerKit: this.guiSubSel2 = 3; break;
                         default: this.guiSubSel2 = 0; break;
                     }
                 }
@@ -699,11 +699,11 @@ namespace RoboEmpire {
                         this.selectedBuilding.u.MotorLevel = 0;
                     }
                     if (this.guiSubSel1 == 0) {
-                        this.selectedBuilding.u.HandRightType = Robo.UpgradeStruc.UpgradeHandType.NONE;
+                        this.selectedBuilding.u.HandRightType = Robo.UpgradeStruc.UpgradeHandType.Nothing;
                         this.selectedBuilding.u.HandRightLevel = 0;
                     }
                     if (this.guiSubSel1 == 1) {
-                        this.selectedBuilding.u.HandLeftType = Robo.UpgradeStruc.UpgradeHandType.NONE;
+                        this.selectedBuilding.u.HandLeftType = Robo.UpgradeStruc.UpgradeHandType.Nothing;
                         this.selectedBuilding.u.HandLeftLevel = 0;
                     }
                 }
@@ -716,11 +716,11 @@ namespace RoboEmpire {
                         this.selectedBuilding.u.MotorLevel = 1;
                     }
                     if (this.guiSubSel1 == 0) {
-                        this.selectedBuilding.u.HandRightType = Robo.UpgradeStruc.UpgradeHandType.GUN;
+                        this.selectedBuilding.u.HandRightType = Robo.UpgradeStruc.UpgradeHandType.MachineGun;
                         this.selectedBuilding.u.HandRightLevel = 1;
                     }
                     if (this.guiSubSel1 == 1) {
-                        this.selectedBuilding.u.HandLeftType = Robo.UpgradeStruc.UpgradeHandType.GUN;
+                        this.selectedBuilding.u.HandLeftType = Robo.UpgradeStruc.UpgradeHandType.MachineGun;
                         this.selectedBuilding.u.HandLeftLevel = 1;
                     }
                 }
@@ -728,22 +728,22 @@ namespace RoboEmpire {
                     if (y > 645 && y < 645 + this.gui_sub.Height) {
                         this.guiSubSel2 = 2;
                         if (this.guiSubSel1 == 0) {
-                            this.selectedBuilding.u.HandRightType = Robo.UpgradeStruc.UpgradeHandType.ROCKET;
+                            this.selectedBuilding.u.HandRightType = Robo.UpgradeStruc.UpgradeHandType.Rockets;
                             this.selectedBuilding.u.HandRightLevel = 1;
                         }
                         if (this.guiSubSel1 == 1) {
-                            this.selectedBuilding.u.HandLeftType = Robo.UpgradeStruc.UpgradeHandType.ROCKET;
+                            this.selectedBuilding.u.HandLeftType = Robo.UpgradeStruc.UpgradeHandType.Rockets;
                             this.selectedBuilding.u.HandLeftLevel = 1;
                         }
                     }
                     else if (y > 682 && y < 682 + this.gui_sub.Height) {
                         this.guiSubSel2 = 3;
                         if (this.guiSubSel1 == 0) {
-                            this.selectedBuilding.u.HandRightType = Robo.UpgradeStruc.UpgradeHandType.ENGINEER;
+                            this.selectedBuilding.u.HandRightType = Robo.UpgradeStruc.UpgradeHandType.EngineerKit;
                             this.selectedBuilding.u.HandRightLevel = 1;
                         }
                         if (this.guiSubSel1 == 1) {
-                            this.selectedBuilding.u.HandLeftType = Robo.UpgradeStruc.UpgradeHandType.ENGINEER;
+                            this.selectedBuilding.u.HandLeftType = Robo.UpgradeStruc.UpgradeHandType.EngineerKit;
                             this.selectedBuilding.u.HandLeftLevel = 1;
                         }
                     }
@@ -926,11 +926,11 @@ namespace RoboEmpire {
 
         /* KLIKY */
         public void MouseLeftDown(int x, int y) {
-            if (this.gCore.WinLoseState != Robo.GameCore.WinLoseStateEnum.WINLOSESTATE_GAME) return;
+            if (this.gCore.WinLoseState != Robo.GameCore.WinLoseStateEnum.Game) return;
             if (x < 160 && y < 457) {
                 if (y >= 214 && y <= 277 && x < 121) {
                     this.bldMode = true;
-                    this.bldType = x < 58 ? Robo.Building.EnumBuildingType.BUILDING : Robo.Building.EnumBuildingType.MINIBUILDING;
+                    this.bldType = x < 58 ? Robo.Building.EnumBuildingType.RobotFactory : Robo.Building.EnumBuildingType.RobotUpdater;
 
                     this.selectedBuilding = null;
                     this.selectedRobot = null;
@@ -1001,11 +1001,11 @@ namespace RoboEmpire {
             }
         }
         public bool BuildAtCursor(Robo.Building.EnumBuildingType btype, byte team) {
-            if (btype == Robo.Building.EnumBuildingType.MINIBUILDING && gCore.minerals[team] < VIEW_RADIUS) {
+            if (btype == Robo.Building.EnumBuildingType.RobotUpdater && gCore.minerals[team] < VIEW_RADIUS) {
                 return false;
             }
 
-            if (btype == Robo.Building.EnumBuildingType.BUILDING && gCore.minerals[team] < 300) {
+            if (btype == Robo.Building.EnumBuildingType.RobotFactory && gCore.minerals[team] < 300) {
                 return false;
             }
 
@@ -1016,7 +1016,7 @@ namespace RoboEmpire {
                 Robo.Building bld = new Robo.Building(gCore, team, btype);
                 this.gCore.buildings[bld.Team].Add(bld.UniqueIndex, bld);
                 bld.PosSet((int)pos.Value.X, (int)pos.Value.Z);
-                if (btype == Robo.Building.EnumBuildingType.BUILDING) {
+                if (btype == Robo.Building.EnumBuildingType.RobotFactory) {
                     gCore.minerals[team] -= 300;
                 }
                 else {
@@ -1054,13 +1054,13 @@ namespace RoboEmpire {
             return (nearPoint + v.Value * farPoint);
         }
         public void MouseLeftUp(int x, int y) {
-            if (this.gCore.WinLoseState != Robo.GameCore.WinLoseStateEnum.WINLOSESTATE_GAME) return;
+            if (this.gCore.WinLoseState != Robo.GameCore.WinLoseStateEnum.Game) return;
         }
         public void MouseRightUp(int x, int y) {
-            if (this.gCore.WinLoseState != Robo.GameCore.WinLoseStateEnum.WINLOSESTATE_GAME) return;
+            if (this.gCore.WinLoseState != Robo.GameCore.WinLoseStateEnum.Game) return;
         }
         public void MouseRightDown(int x, int y) {
-            if (this.gCore.WinLoseState != Robo.GameCore.WinLoseStateEnum.WINLOSESTATE_GAME) return;
+            if (this.gCore.WinLoseState != Robo.GameCore.WinLoseStateEnum.Game) return;
             if (this.bldMode) {
                 this.bldMode = false;
                 try {
