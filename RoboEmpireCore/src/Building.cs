@@ -280,7 +280,7 @@ namespace Robo
         /// <summary>
         /// Стоимость создания робота с устновленными апгрейдами.
         /// </summary>
-        public int RobotCost = 20;
+        public int RobotCost = GameCore.CostRobot;
 
         public UpgradeStruc u = new UpgradeStruc();
 
@@ -293,7 +293,7 @@ namespace Robo
             cost[3] = 100;
             cost[4] = 200;
 
-            RobotCost = 20;
+            RobotCost = GameCore.CostRobot;
             RobotCost += cost[u.ArmorLevel];
             RobotCost += cost[u.HandLeftLevel];
             RobotCost += cost[u.HandRightLevel];

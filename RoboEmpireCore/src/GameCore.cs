@@ -262,7 +262,7 @@ namespace Robo
             float dist = this.GameMap.MapWidth * this.GameMap.MapHeight;
             Robot bestRobot = null;
 
-            foreach(MapPosition sectorVis in this.GameMap.GetVisibleSectors((int)X,(int)Y,CostBuilding2,CostBuilding2)){
+            foreach(MapPosition sectorVis in this.GameMap.GetVisibleSectors((int)X,(int)Y,100,100)){
             foreach (Robot rob in this.GameMap.MapSectorsRobots[sectorVis.x, sectorVis.y])
             {
                 float newDist = (rob.PosAnimX - X) * (rob.PosAnimX - X) + (rob.PosAnimY - Y) * (rob.PosAnimY - Y);
@@ -288,7 +288,7 @@ namespace Robo
             float dist = this.GameMap.MapWidth * this.GameMap.MapHeight;
             Building bestBuild = null;
 
-            foreach (MapPosition sectorVis in this.GameMap.GetVisibleSectors((int)X, (int)Y, CostBuilding2, CostBuilding2))
+            foreach (MapPosition sectorVis in this.GameMap.GetVisibleSectors((int)X, (int)Y, 100, 100))
             {
                 foreach (Building rob in this.GameMap.MapSectorsBuildings[sectorVis.x, sectorVis.y])
                 {

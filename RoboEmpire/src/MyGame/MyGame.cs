@@ -418,14 +418,14 @@ namespace RoboEmpire {
                         sb.Draw(this.guiBuild2, new Vector2(0, 216), Color.White);
                         sb.DrawString(GameMenu.fVerdana10, string.Format("Stavění:"), new Vector2(10, 340), Color.White);
                         sb.DrawString(GameMenu.fVerdana14, string.Format("Továrna"), new Vector2(10, 360), Color.White);
-                        sb.DrawString(GameMenu.fVerdana10, string.Format("Cena: {0} ({1})", 300, this.gCore.minerals[0]), new Vector2(10, 400), (300 > this.gCore.minerals[0] ? Color.Red : Color.White));
+                        sb.DrawString(GameMenu.fVerdana10, string.Format("Cena: {0} ({1})", Robo.GameCore.CostBuilding, this.gCore.minerals[0]), new Vector2(10, 400), (Robo.GameCore.CostBuilding > this.gCore.minerals[0] ? Color.Red : Color.White));
 
                     }
                     else {
                         sb.Draw(this.guiBuild2, new Vector2(59, 216), Color.White);
                         sb.DrawString(GameMenu.fVerdana10, string.Format("Stavění:"), new Vector2(10, 340), Color.White);
                         sb.DrawString(GameMenu.fVerdana14, string.Format("Malá továrna"), new Vector2(10, 360), Color.White);
-                        sb.DrawString(GameMenu.fVerdana10, string.Format("Cena: {0} ({1})", VIEW_RADIUS, this.gCore.minerals[0]), new Vector2(10, 400), (VIEW_RADIUS > this.gCore.minerals[0] ? Color.Red : Color.White));
+                        sb.DrawString(GameMenu.fVerdana10, string.Format("Cena: {0} ({1})", Robo.GameCore.CostBuilding2, this.gCore.minerals[0]), new Vector2(10, 400), (Robo.GameCore.CostBuilding2 > this.gCore.minerals[0] ? Color.Red : Color.White));
                     }
                 }
 
@@ -485,7 +485,7 @@ namespace RoboEmpire {
 
             }
             if (this.ShowEndScreen) {
-                sb.Draw(this.black, new Rectangle(0, 0, 1024, 768), new Color(255, 255, 255, 80));
+                sb.Draw(this.black, new Rectangle(0, 0, RoboGame.width, RoboGame.height), new Color(255, 255, 255, 80));
                 sb.Draw(this.guiEndmenu, new Vector2(RoboGame.width / 2 - this.guiEndmenu.Width / 2, RoboGame.height / 2 - this.guiEndmenu.Height / 2), Color.White);
                 sb.DrawString(GameMenu.fVerdana14, "Opravdu ukončit hru?", new Vector2(RoboGame.width / 2 - GameMenu.fVerdana14.MeasureString("Opravdu ukončit hru?").X / 2, RoboGame.height / 2 - 50), Color.White);
                 sb.DrawString(GameMenu.fVerdana14, "Enter - Ano", new Vector2(RoboGame.width / 2 - GameMenu.fVerdana14.MeasureString("Enter - Ano").X / 2, RoboGame.height / 2 - 10), Color.White);
@@ -781,7 +781,7 @@ namespace RoboEmpire {
                 foreach (Robo.Building entity in this.gMap.MapSectorsBuildings[mapPos.x, mapPos.y]) {
                     Matrix localWorld = MyGame.xnaGame.world *
                         Matrix.CreateScale(0.011f) *
-                        Matrix.CreateRotationX(-1.5707964f) *
+                        Matrix.CreateRotationX(-MathHelper.PiOver2) *
                         Matrix.CreateTranslation(entity.PosX + 0.5f, 0, entity.PosY + 0.5f);
 
                     foreach (ModelMesh mesh in this.building[(int)entity.BuildingType, entity.Team].Meshes) {
@@ -808,7 +808,7 @@ namespace RoboEmpire {
             foreach (Robo.Nodes.MapPosition pos in this.gMap.MineralsSources) {
                 Matrix localWorld = MyGame.xnaGame.world *
                     Matrix.CreateScale(0.015f) *
-                    Matrix.CreateRotationX(-1.5707964f) *
+                    Matrix.CreateRotationX(-MathHelper.PiOver2) *
                     Matrix.CreateTranslation(pos.x + 0.5f, 0, pos.y + 0.5f);
 
                 Model model = this.gMap.Owner[pos.x, pos.y] == 255 ? this.vulcano : this.building[2, this.gMap.Owner[pos.x, pos.y]];
@@ -836,7 +836,7 @@ namespace RoboEmpire {
             if (this.arrowpos.x != -1) {
                 Matrix localWorld1 = MyGame.xnaGame.world *
                     Matrix.CreateScale(0.05f + (float)Math.Sin(Environment.TickCount / 500f) / 100) *
-                    Matrix.CreateRotationX(-1.5707964f) *
+                    Matrix.CreateRotationX(-MathHelper.PiOver2) *
                     Matrix.CreateTranslation(this.arrowpos.x + 0.5f, 0, this.arrowpos.y + 0.5f);
 
                 foreach (ModelMesh mesh in this.arrow.Meshes) {
@@ -865,7 +865,7 @@ namespace RoboEmpire {
                     if (vv.HasValue) {
                         Matrix localWorld = MyGame.xnaGame.world *
                             Matrix.CreateScale(0.011f) *
-                            Matrix.CreateRotationX(-1.5707964f) *
+                            Matrix.CreateRotationX(-MathHelper.PiOver2) *
                             Matrix.CreateTranslation((int)vv.Value.X + 0.5f, 0.5f, (int)vv.Value.Z + 0.5f);
 
                         ModelMesh mesh = this.selector.Meshes[Robo.Building.CheckIfPlaceCorrect(this.gCore, (int)vv.Value.X, (int)vv.Value.Z, 0) ? "yes" : "no"];
@@ -911,7 +911,7 @@ namespace RoboEmpire {
         }
         public void RenderGarbage() {
             foreach (Garbage entity in this.garbagePos) {
-                Matrix localWorld = MyGame.xnaGame.world * Matrix.CreateRotationX(-1.5707964f) * Matrix.CreateScale(0.007f) * Matrix.CreateTranslation(entity.x, 0, entity.y);
+                Matrix localWorld = MyGame.xnaGame.world * Matrix.CreateRotationX(-MathHelper.PiOver2) * Matrix.CreateScale(0.007f) * Matrix.CreateTranslation(entity.x, 0, entity.y);
 
                 ModelMesh mesh = this.garbage.Meshes[entity.type];
                 foreach (BasicEffect eff in mesh.Effects) {
@@ -1001,11 +1001,11 @@ namespace RoboEmpire {
             }
         }
         public bool BuildAtCursor(Robo.Building.EnumBuildingType btype, byte team) {
-            if (btype == Robo.Building.EnumBuildingType.RobotUpdater && gCore.minerals[team] < VIEW_RADIUS) {
+            if (btype == Robo.Building.EnumBuildingType.RobotUpdater && gCore.minerals[team] < Robo.GameCore.CostBuilding2) {
                 return false;
             }
 
-            if (btype == Robo.Building.EnumBuildingType.RobotFactory && gCore.minerals[team] < 300) {
+            if (btype == Robo.Building.EnumBuildingType.RobotFactory && gCore.minerals[team] < Robo.GameCore.CostBuilding) {
                 return false;
             }
 
@@ -1017,10 +1017,10 @@ namespace RoboEmpire {
                 this.gCore.buildings[bld.Team].Add(bld.UniqueIndex, bld);
                 bld.PosSet((int)pos.Value.X, (int)pos.Value.Z);
                 if (btype == Robo.Building.EnumBuildingType.RobotFactory) {
-                    gCore.minerals[team] -= 300;
+                    gCore.minerals[team] -= Robo.GameCore.CostBuilding;
                 }
                 else {
-                    this.gCore.minerals[team] -= VIEW_RADIUS;
+                    this.gCore.minerals[team] -= Robo.GameCore.CostBuilding2;
                 }
 
 
