@@ -119,7 +119,7 @@ namespace Robo
         /// <summary>
         /// Времени до выстрела
         /// </summary>
-        protected float ttch;
+        protected float timeToShot;
 
         /// <summary>
         /// Ручное управление
@@ -195,12 +195,12 @@ namespace Robo
         {
             float oldx = x;
             float oldy = y;
-            float ii = tm;
+            float elapsed = tm;
             tm *= (speed / 500);
 
             //если находится вне своих владений, погибает
             if ((!gc.GameMap.CheckNearOwner(PosX, PosY, pTeam)) && (Alive))
-                Health = Math.Max(0, Health - ii / 3);
+                Health = Math.Max(0, Health - elapsed / 3);
             else
                 if ((gc.GameMap.Owner[PosX, PosY] != Team) && (gc.GameMap.Access[PosX, PosY]))
                     gc.GameMap.OwnerSet(PosX, PosY, Team);
@@ -217,15 +217,15 @@ namespace Robo
             }
             else
                 if (Health == 0)
-                    pOpacity = Math.Max(0, pOpacity - ii / 3);
+                    pOpacity = Math.Max(0, pOpacity - elapsed / 3);
 
             //Если робот под управлением
             if ((!Manual) && (Alive))
             {
-                ttch -= ii;
-                if (ttch <= 0)
+                timeToShot -= elapsed;
+                if (timeToShot <= 0)
                 {
-                    ttch = 1000 + ((float)rnd.NextDouble() * 500);
+                    timeToShot = 1000 + ((float)rnd.NextDouble() * 500);
                     //попытаться дотянуться до цели
                     foreach (MapPosition d in gc.GameMap.GetVisibleSectors(((PosX)), ((PosY)), 16, 16))
                         foreach (Robot b in gc.GameMap.MapSectorsRobots[d.x, d.y])
@@ -283,7 +283,7 @@ namespace Robo
                                                 gc.SoundEff.Add(new MapPosition(PosX, PosY), string.Format("gun{0}", guns < 3 ? 1 : 2));
                                             }
                                             catch { }
-                                            ttch = (2000) - u.HandLeftLevel * 375;
+                                            timeToShot = (2000) - u.HandLeftLevel * 375;
                                             return;
                                         }
                                         else
@@ -295,7 +295,7 @@ namespace Robo
                                                     gc.SoundEff.Add(new MapPosition(PosX, PosY), string.Format("explosion"));
                                                 }
                                                 catch { }
-                                                ttch = (2000) - u.HandLeftLevel * 187;
+                                                timeToShot = (2000) - u.HandLeftLevel * 187;
                                                 return;
                                             }
                                     }
@@ -358,7 +358,7 @@ namespace Robo
                                                 gc.SoundEff.Add(new MapPosition(PosX, PosY), string.Format("gun{0}", guns < 3 ? 1 : 2));
                                             }
                                             catch { }
-                                            ttch = (2000) - u.HandLeftLevel * 375;
+                                            timeToShot = (2000) - u.HandLeftLevel * 375;
                                             return;
                                         }
                                         else
@@ -370,7 +370,7 @@ namespace Robo
                                                     gc.SoundEff.Add(new MapPosition(PosX, PosY), string.Format("explosion"));
                                                 }
                                                 catch { }
-                                                ttch = (2000) - u.HandLeftLevel * 187;
+                                                timeToShot = (2000) - u.HandLeftLevel * 187;
                                                 return;
                                             }
                                     }
@@ -497,10 +497,10 @@ namespace Robo
                 if ((oldx - x != 0) || (oldy - y != 0))
                 {
                     float r = (float)Math.Atan2(x - oldx, y - oldy);
-                    float xx = 1 - Math.Min(0.5f, tm * 3);
-                    if (rot - r > Math.PI) rot = rot * xx + (2 * (float)Math.PI + r) * (1 - xx); else
-                        if (r - rot > Math.PI) rot = rot * xx + (r - 2 * (float)Math.PI) * (1 - xx); else
-                            rot = rot * xx + r * (1 - xx);
+                    float oldRotWeight = 1 - Math.Min(0.5f, tm * 3);
+                    if (rot - r > Math.PI) rot = rot * oldRotWeight + (2 * (float)Math.PI + r) * (1 - oldRotWeight); else
+                        if (r - rot > Math.PI) rot = rot * oldRotWeight + (r - 2 * (float)Math.PI) * (1 - oldRotWeight); else
+                            rot = rot * oldRotWeight + r * (1 - oldRotWeight);
 
                     if (rot > 2 * Math.PI) rot = rot - (2 * (float)Math.PI);
                     if (rot < 0) rot = rot + (2 * (float)Math.PI);

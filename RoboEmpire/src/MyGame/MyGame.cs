@@ -630,16 +630,16 @@ namespace RoboEmpire {
 
                 sb.Draw(this.gui_sub, new Vector2(295, this.panelPosunY + 563 + 8 + 37 * this.guiSubSel2), Color.White);
 
-                int indexa = 0;
+                int level = 0;
 
                 switch (this.guiSubSel1) {
-                    case 0: indexa = this.selectedBuilding.u.HandRightLevel; break;
-                    case 1: indexa = this.selectedBuilding.u.HandLeftLevel; break;
-                    case 2: indexa = this.selectedBuilding.u.ArmorLevel; break;
-                    case 3: indexa = this.selectedBuilding.u.MotorLevel; break;
+                    case 0: level = this.selectedBuilding.u.HandRightLevel; break;
+                    case 1: level = this.selectedBuilding.u.HandLeftLevel; break;
+                    case 2: level = this.selectedBuilding.u.ArmorLevel; break;
+                    case 3: level = this.selectedBuilding.u.MotorLevel; break;
                 }
 
-                if (indexa == 0) this.guiSubSel2 = 0;
+                if (level == 0) this.guiSubSel2 = 0;
 
                 if (this.guiSubSel1 >= 2) {
                     sb.Draw(this.gui_sub2a, new Vector2(295, this.panelPosunY + 563), Color.White);
@@ -649,7 +649,7 @@ namespace RoboEmpire {
                 }
 
                 if (this.guiSubSel2 > 0) {
-                    sb.Draw(this.gui_sub, new Vector2(392, this.panelPosunY + 563 - 7 + 37 * (indexa - 1)), Color.White);
+                    sb.Draw(this.gui_sub, new Vector2(392, this.panelPosunY + 563 - 7 + 37 * (level - 1)), Color.White);
                     sb.Draw(this.gui_sub3, new Vector2(392, this.panelPosunY + 563), Color.White);
                 }
 

@@ -418,20 +418,20 @@ namespace Robo.Nodes
         {
             int reg; 
             int min = 100;
-            bool falseValue = false;
+            bool found = false;
             for (int i = -1; i <= 1; i++)
                 for (int j = -1; j <= 1; j++)
                 {
                     if (RegionsSearch.TryGetValue((i + PosX - this.PosX) * 1000 + 
                         (j + PosY - this.PosY), out reg))
                     {
-                        falseValue = true;
+                        found = true;
                     }
                     if (reg < min)
                         min = reg;
                 }
 
-            if (falseValue == false)
+            if (found == false)
                 return;
 
             RegionsInitF(min);
