@@ -289,7 +289,7 @@ namespace Robo
 
             if (Math.Abs(start.x - end.x) > Math.Abs(start.y - end.y))
             {
-                float yShift = (float)(end.y - start.y) / (float)Math.Abs(end.x - start.x);
+                float yShift = (float)(end.y - start.y) / Math.Abs(end.x - start.x);
                 float yShiftNow = 0;
                 while (MapPosition.Distance(newCheck, end) > 1)
                 {
@@ -321,7 +321,7 @@ namespace Robo
             }
             else
             {
-                float xShift = (float)(end.x - start.x) / (float)Math.Abs(end.y - start.y);
+                float xShift = (float)(end.x - start.x) / Math.Abs(end.y - start.y);
                 float xShiftNow = 0;
                 while (MapPosition.Distance(newCheck, end) > 1)
                 {

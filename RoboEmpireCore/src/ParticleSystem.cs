@@ -76,8 +76,8 @@ namespace Robo
             for (int i = 0; i < sprites.Length; i++)
             {
                 sprites[i].position = startPos;
-                sprites[i].directionSin = (float)Math.Sin((float)i / (float)sprites.Length * Microsoft.Xna.Framework.MathHelper.TwoPi);
-                sprites[i].directionCos = (float)Math.Cos((float)i / (float)sprites.Length * Microsoft.Xna.Framework.MathHelper.TwoPi);
+                sprites[i].directionSin = (float)Math.Sin((float)i / sprites.Length * Microsoft.Xna.Framework.MathHelper.TwoPi);
+                sprites[i].directionCos = (float)Math.Cos((float)i / sprites.Length * Microsoft.Xna.Framework.MathHelper.TwoPi);
             }
         }
 
@@ -88,7 +88,7 @@ namespace Robo
                 sprites[i].position.X += gt.ElapsedGameTime.Milliseconds * 0.001f * sprites[i].directionSin;
                 sprites[i].position.Z += gt.ElapsedGameTime.Milliseconds * 0.001f * sprites[i].directionCos;
             }
-            earthShake += shakeIntensity * (1 - (float)ElapsedTime / (float)Ttl) * (float)Math.Sin(ElapsedTime * 0.06f);
+            earthShake += shakeIntensity * (1 - (float)ElapsedTime / Ttl) * (float)Math.Sin(ElapsedTime * 0.06f);
             base.Update(gt);
         }
 
@@ -99,13 +99,13 @@ namespace Robo
             {
                 Vector3 pos2 = graphicsDevice.Viewport.Project(sprites[i].position, proj, view, world);
                 if (pos2.X < 0 || pos2.Y < 0 || pos2.X >= graphicsDevice.Viewport.Width || pos2.Y >= graphicsDevice.Viewport.Height) continue;
-                float scale = (16 + (float)Math.Sqrt(((float)ElapsedTime / (float)Ttl)) * 512) / (size * 3 + 1);
+                float scale = (16 + (float)Math.Sqrt(((float)ElapsedTime / Ttl)) * 512) / (size * 3 + 1);
                 byte col = (byte)(176 - scale / 3);
                 byte colC = (byte)(Math.Min(col * 4, 255 ));
                 sb.Draw(explosion, new Vector2((int)pos2.X, (int)pos2.Y),
                     new Rectangle(0, 0, 200, 200), new Color(colC, colC, colC, col)
-                    , ((float)ElapsedTime / (float)Ttl),
-                    new Vector2(100), (float)scale / 200f, SpriteEffects.None, 0);
+                    , ((float)ElapsedTime / Ttl),
+                    new Vector2(100), scale / 200f, SpriteEffects.None, 0);
             }
             sb.End();
         }

@@ -45,19 +45,19 @@ namespace Robo
         public void UpgradesChangedConfiguration(int cost)
         {
             this.cost = cost;
-            armor = 1f - 0.1f * (float)u.ArmorLevel;
-            speed = 1f - (float)u.ArmorLevel * 0.04f;
-            speed -= (float)u.HandLeftLevel * 0.02f;
-            speed -= (float)u.HandRightLevel * 0.02f;
-            speed += (float)u.MotorLevel * 0.1f;
+            armor = 1f - 0.1f * u.ArmorLevel;
+            speed = 1f - u.ArmorLevel * 0.04f;
+            speed -= u.HandLeftLevel * 0.02f;
+            speed -= u.HandRightLevel * 0.02f;
+            speed += u.MotorLevel * 0.1f;
             engskill = 0;
             if (u.HandLeftType == UpgradeStruc.UpgradeHandType.EngineerKit)
             {
-                engskill += 0.5f * ((float)u.HandLeftLevel / 4f);
+                engskill += 0.5f * (u.HandLeftLevel / 4f);
             }
             if (u.HandRightType == UpgradeStruc.UpgradeHandType.EngineerKit)
             {
-                engskill += 0.5f * ((float)u.HandRightLevel / 4f);
+                engskill += 0.5f * (u.HandRightLevel / 4f);
             }
         }
         private enum thinkStateEnum
@@ -208,7 +208,7 @@ namespace Robo
             if ((Health == 0) && (Alive))
             {
                 //уничтожить
-                ParticleSystem.Particles.Add(new Explosion(new Vector3((float)PosX, 0, (float)PosY), 1, 1));
+                ParticleSystem.Particles.Add(new Explosion(new Vector3(PosX, 0, PosY), 1, 1));
                 if (gc.buildings[Team].ContainsKey(BuildingIndex))
                     gc.buildings[Team][BuildingIndex].RobotsToCreateAdd();
                 pOpacity = 0;
@@ -277,7 +277,7 @@ namespace Robo
                                         }
                                         if (guns > 0)
                                         {
-                                            b.InjureRobot((float)guns * 0.05f);
+                                            b.InjureRobot(guns * 0.05f);
                                             try
                                             {
                                                 gc.SoundEff.Add(new MapPosition(PosX, PosY), string.Format("gun{0}", guns < 3 ? 1 : 2));
@@ -289,7 +289,7 @@ namespace Robo
                                         else
                                             if (rakets > 0)
                                             {
-                                                b.InjureRobot((float)rakets * 0.1f);
+                                                b.InjureRobot(rakets * 0.1f);
                                                 try
                                                 {
                                                     gc.SoundEff.Add(new MapPosition(PosX, PosY), string.Format("explosion"));
@@ -352,7 +352,7 @@ namespace Robo
                                         }
                                         if (guns > 0)
                                         {
-                                            b.InjureBuilding((float)guns * 0.05f);
+                                            b.InjureBuilding(guns * 0.05f);
                                             try
                                             {
                                                 gc.SoundEff.Add(new MapPosition(PosX, PosY), string.Format("gun{0}", guns < 3 ? 1 : 2));
@@ -364,7 +364,7 @@ namespace Robo
                                         else
                                             if (rakets > 0)
                                             {
-                                                b.InjureBuilding((float)rakets * 0.1f);
+                                                b.InjureBuilding(rakets * 0.1f);
                                                 try
                                                 {
                                                     gc.SoundEff.Add(new MapPosition(PosX, PosY), string.Format("explosion"));

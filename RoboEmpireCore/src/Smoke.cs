@@ -33,7 +33,7 @@ namespace Robo
         float created = 0;
         public override void Update(GameTime gt)
         {
-            created += (float)gt.ElapsedGameTime.Milliseconds * 0.005f;
+            created += gt.ElapsedGameTime.Milliseconds * 0.005f;
             for (int i = 0; i < sprites.Length; i++)
             {
                 if (sprites[i].ttl <= 0)
@@ -65,7 +65,7 @@ namespace Robo
                     Vector3 posn = graphicsDevice.Viewport.Project(sprites[i].position, proj, view, world);
                     if ((posn.X >= 0) && (posn.Y >= 0) && (posn.X < 800) && (posn.Y < 600))
                     {
-                        float size = (16 + (1 - ((float)sprites[i].ttl / (float)spriteTtl)) * 128);
+                        float size = (16 + (1 - ((float)sprites[i].ttl / spriteTtl)) * 128);
                         sb.Draw(smoke, new Rectangle((int)posn.X, (int)posn.Y, (int)size, (int)size),
                             new Color(color.R, color.G, color.B, (byte)((192) - ((byte)size / 2))));
                     }

@@ -48,9 +48,9 @@ namespace RoboEmpire
             c2 = (byte)MathHelper.Clamp(c2 - Math.Max(0, (Environment.TickCount - start - 8000)) / 8f, 0, 255);
 
             sb.Begin(SpriteSortMode.Deferred, BlendState.NonPremultiplied);
-            sb.Draw(intro1, pos, new Color((byte)255, (byte)255, (byte)255, (byte)c1));
-            sb.Draw(intro2, pos, new Color((byte)255, (byte)255, (byte)255, (byte)c2));
-            sb.Draw(intro3, Vector2.Zero, new Color((byte)255, (byte)255, (byte)255, (byte)c3));
+            sb.Draw(intro1, pos, new Color((byte)255, (byte)255, (byte)255, c1));
+            sb.Draw(intro2, pos, new Color((byte)255, (byte)255, (byte)255, c2));
+            sb.Draw(intro3, Vector2.Zero, new Color((byte)255, (byte)255, (byte)255, c3));
             sb.End();
         }
     }

@@ -31,8 +31,7 @@ namespace RoboEmpire
             UnitsLevel = new Texture2D(Program.xnaGame.graphics.GraphicsDevice, MINIMAP_SIZE, MINIMAP_SIZE, false, SurfaceFormat.Color);
 
 
-            int size = gCore.GameMap.MapWidth * gCore.GameMap.MapHeight;
-            Color[] LandData = new Color[size];
+            Color[] LandData = new Color[gCore.GameMap.MapWidth * gCore.GameMap.MapHeight];
             for (int j = 0; j < gCore.GameMap.MapHeight; j++)
             {
                 for (int i = 0; i < gCore.GameMap.MapWidth; i++)
@@ -71,8 +70,8 @@ namespace RoboEmpire
                 for (int j = 0; j < gCore.PlayersCount; j++)
                     foreach (var b in gCore.buildings[j].Values)
                     {
-                        int ii = (int)(b.PosX * MINIMAP_SIZE / gCore.GameMap.MapWidth);
-                        int jj = (int)(b.PosY * MINIMAP_SIZE / gCore.GameMap.MapHeight);
+                        int ii = b.PosX * MINIMAP_SIZE / gCore.GameMap.MapWidth;
+                        int jj = b.PosY * MINIMAP_SIZE / gCore.GameMap.MapHeight;
 
                         Data[jj * MINIMAP_SIZE + ii] = PlColor[j];
                         Data[jj * MINIMAP_SIZE + ii + 1] = PlColor[j];
@@ -84,8 +83,8 @@ namespace RoboEmpire
                 for (int j = 0; j < gCore.PlayersCount; j++)
                     foreach (var b in gCore.robots[j].Values)
                 {
-                    int ii = (int)(b.PosX * MINIMAP_SIZE / gCore.GameMap.MapWidth);
-                    int jj = (int)(b.PosY * MINIMAP_SIZE / gCore.GameMap.MapHeight);
+                    int ii = b.PosX * MINIMAP_SIZE / gCore.GameMap.MapWidth;
+                    int jj = b.PosY * MINIMAP_SIZE / gCore.GameMap.MapHeight;
 
                     Data[jj * MINIMAP_SIZE + ii] = PlColor[j];
                 }
@@ -158,10 +157,10 @@ namespace RoboEmpire
 
         public Color BlendColors(Color clr1, Color clr2, float intensity)
         {
-            float R = (float)clr1.R * intensity + (float)clr2.R * (1 - intensity);
-            float G = (float)clr1.G * intensity + (float)clr2.G * (1 - intensity);
-            float B = (float)clr1.B * intensity + (float)clr2.B * (1 - intensity);
-            float A = (float)clr1.A * intensity + (float)clr2.A * (1 - intensity);
+            float R = clr1.R * intensity + clr2.R * (1 - intensity);
+            float G = clr1.G * intensity + clr2.G * (1 - intensity);
+            float B = clr1.B * intensity + clr2.B * (1 - intensity);
+            float A = clr1.A * intensity + clr2.A * (1 - intensity);
             return new Color((byte)R, (byte)G, (byte)B, (byte)A);
         }
     }

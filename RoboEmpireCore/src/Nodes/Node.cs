@@ -181,8 +181,7 @@ namespace Robo.Nodes
                 RegionsSearchInit = true;
             }
             
-	        int max = Math.Max(1, sinceReg);
-            for (int i = max; i < RegionsCount; i++)
+            for (int i = Math.Max(1, sinceReg); i < RegionsCount; i++)
             {
                 RegionAviable[0] = true;
 
