@@ -275,11 +275,6 @@ namespace Robo
         /// <returns>Vrati souradnice cest v poli od startu po konec, null = nelze</returns>
         public MapPosition[] FindPath(MapPosition start, MapPosition end)
         {
-            for (int y = 0; y < h; y++)
-                for (int x = 0; x < w; x++)
-                {
-                    if (map[x, y] > 2) map[x, y] = 2;
-                }
             if (map[start.x, start.y] == 1 || map[end.x, end.y] == 1) return null;
 
             List<MapPosition> newPath = new List<MapPosition>();
@@ -317,7 +312,13 @@ namespace Robo
                         newPath.Add(newCheck);
                     nextToWall = true;
                 }
-                if (!newCheck.Equals(end)) newPath.Add(end);
+                if (!nextToWall)
+                {
+                    MapPosition[] goAround = FindGoAround(newPath[newPath.Count - 1], end);
+                    if (goAround == null) return null;
+                    newPath.AddRange(goAround);
+                }
+                else if (!newCheck.Equals(end)) newPath.Add(end);
             }
             else
             {
@@ -349,13 +350,24 @@ namespace Robo
                         newPath.Add(newCheck);
                     nextToWall = true;
                 }
-                if (!newCheck.Equals(end)) newPath.Add(end);
+                if (!nextToWall)
+                {
+                    MapPosition[] goAround = FindGoAround(newPath[newPath.Count - 1], end);
+                    if (goAround == null) return null;
+                    newPath.AddRange(goAround);
+                }
+                else if (!newCheck.Equals(end)) newPath.Add(end);
             }
             return newPath.ToArray();
         }
 
         public MapPosition[] FindGoAround(MapPosition start, MapPosition end)
         {
+            for (int y = 0; y < h; y++)
+                for (int x = 0; x < w; x++)
+                {
+                    if (map[x, y] > 2) map[x, y] = 2;
+                }
             Queue<MapPosition> path = new Queue<MapPosition>(10);
             path.Enqueue(start);
             map[start.x, start.y] = 3;

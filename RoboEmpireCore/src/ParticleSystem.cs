@@ -85,8 +85,8 @@ namespace Robo
         {
             for (int i = 0; i < sprites.Length; i++)
             {
-                sprites[i].position.X += gt.ElapsedGameTime.Milliseconds * 0.001f * sprites[i].directionSin;
-                sprites[i].position.Z += gt.ElapsedGameTime.Milliseconds * 0.001f * sprites[i].directionCos;
+                sprites[i].position.X += gt.ElapsedGameTime.Milliseconds * 0.001f * Speed * sprites[i].directionSin;
+                sprites[i].position.Z += gt.ElapsedGameTime.Milliseconds * 0.001f * Speed * sprites[i].directionCos;
             }
             earthShake += shakeIntensity * (1 - (float)ElapsedTime / Ttl) * (float)Math.Sin(ElapsedTime * 0.06f);
             base.Update(gt);

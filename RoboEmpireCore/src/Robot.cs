@@ -283,7 +283,7 @@ namespace Robo
                                                 gc.SoundEff.Add(new MapPosition(PosX, PosY), string.Format("gun{0}", guns < 3 ? 1 : 2));
                                             }
                                             catch { }
-                                            timeToShot = (2000) - u.HandLeftLevel * 375;
+                                            timeToShot = (2000) - (u.HandLeftType == UpgradeStruc.UpgradeHandType.MachineGun ? u.HandLeftLevel : u.HandRightLevel) * 375;
                                             return;
                                         }
                                         else
@@ -295,7 +295,7 @@ namespace Robo
                                                     gc.SoundEff.Add(new MapPosition(PosX, PosY), string.Format("explosion"));
                                                 }
                                                 catch { }
-                                                timeToShot = (2000) - u.HandLeftLevel * 187;
+                                                timeToShot = (2000) - (u.HandLeftType == UpgradeStruc.UpgradeHandType.Rockets ? u.HandLeftLevel : u.HandRightLevel) * 187;
                                                 return;
                                             }
                                     }
@@ -358,7 +358,7 @@ namespace Robo
                                                 gc.SoundEff.Add(new MapPosition(PosX, PosY), string.Format("gun{0}", guns < 3 ? 1 : 2));
                                             }
                                             catch { }
-                                            timeToShot = (2000) - u.HandLeftLevel * 375;
+                                            timeToShot = (2000) - (u.HandLeftType == UpgradeStruc.UpgradeHandType.MachineGun ? u.HandLeftLevel : u.HandRightLevel) * 375;
                                             return;
                                         }
                                         else
@@ -370,7 +370,7 @@ namespace Robo
                                                     gc.SoundEff.Add(new MapPosition(PosX, PosY), string.Format("explosion"));
                                                 }
                                                 catch { }
-                                                timeToShot = (2000) - u.HandLeftLevel * 187;
+                                                timeToShot = (2000) - (u.HandLeftType == UpgradeStruc.UpgradeHandType.Rockets ? u.HandLeftLevel : u.HandRightLevel) * 187;
                                                 return;
                                             }
                                     }

@@ -175,6 +175,20 @@ namespace RoboEmpire.Tests
             }
             Assert.Null(gc.GameMap.FindPath(new MapPosition(20, 25), new MapPosition(30, 25)));
 
+            // two walls one field apart, and a wall field right before the end
+            gc = NewCore();
+            for (int y = 20; y <= 30; y++)
+                gc.GameMap.Access[25, y] = gc.GameMap.Access[27, y] = false;
+            gc.GameMap.Access[39, 25] = false;
+            gc.GameMap.PrepareMap();
+            path = gc.GameMap.FindPath(new MapPosition(20, 25), new MapPosition(40, 25));
+            Assert.Equal(new MapPosition(40, 25), path.Last());
+            for (int i = 1; i < path.Length; i++)
+            {
+                Assert.True(gc.GameMap.Access[path[i].x, path[i].y]);
+                Assert.True(Math.Abs(path[i].x - path[i - 1].x) <= 1 && Math.Abs(path[i].y - path[i - 1].y) <= 1);
+            }
+
             // the detour around a single wall field ends at the field behind it
             gc = NewCore();
             gc.GameMap.Access[30, 25] = false;
@@ -196,6 +210,9 @@ namespace RoboEmpire.Tests
             Robot enemy = NewRobot(gc, 1, 33, 20);
             gunner.Update(1600);
             Assert.Equal(0.9f, enemy.Health, 3);
+            // a level 2 gun reloads in 1250 ms, whichever hand holds it
+            gunner.Update(1300);
+            Assert.Equal(0.8f, enemy.Health, 3);
 
             Robot engineer = NewRobot(gc, 0, 15, 15);
             engineer.u.HandLeftType = UpgradeStruc.UpgradeHandType.EngineerKit;
@@ -252,6 +269,7 @@ namespace RoboEmpire.Tests
             building.Dispose();
             Assert.True(gc.CheckAccess(36, 30));
             Assert.True(node.RegionAviable[field]);
+            Assert.Equal(-1, node.ReachedRegion);
         }
 
         [Fact]

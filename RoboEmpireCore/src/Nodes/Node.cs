@@ -425,9 +425,9 @@ namespace Robo.Nodes
                         (j + PosY - this.PosY), out reg))
                     {
                         found = true;
+                        if (reg < min)
+                            min = reg;
                     }
-                    if (reg < min)
-                        min = reg;
                 }
 
             if (found == false)
@@ -435,7 +435,7 @@ namespace Robo.Nodes
 
             RegionsInitF(min);
 
-            ReachedRegion = min - 1;
+            ReachedRegion = Math.Min(ReachedRegion, min - 1);
             CheckNewRegions();
         }
 
