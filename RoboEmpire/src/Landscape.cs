@@ -125,9 +125,9 @@ namespace RoboEmpire
                     int cluster_radius2 = rand.Next(cluster_radius) + (cluster_radius / 2);
 
                     if (rand.NextDouble() > 0.5)
-                        tmpX += rand.Next(2) - 1;
+                        tmpX += rand.Next(3) - 1;
                     else
-                        tmpY += rand.Next(2) - 1;
+                        tmpY += rand.Next(3) - 1;
 
                     x += tmpX;
                     y += tmpY;
