@@ -160,19 +160,24 @@ namespace RoboEmpire.Tests
         [Fact]
         public void PathGoesAroundAWallAndNotIntoIt()
         {
+            // the path from (20, 25) to (40, 25) steps from field to free field
+            Action<GameCore> walkable = core =>
+            {
+                MapPosition[] path = core.GameMap.FindPath(new MapPosition(20, 25), new MapPosition(40, 25));
+                Assert.Equal(new MapPosition(20, 25), path.First());
+                Assert.Equal(new MapPosition(40, 25), path.Last());
+                for (int i = 1; i < path.Length; i++)
+                {
+                    Assert.True(core.GameMap.Access[path[i].x, path[i].y]);
+                    Assert.True(Math.Abs(path[i].x - path[i - 1].x) <= 1 && Math.Abs(path[i].y - path[i - 1].y) <= 1);
+                }
+            };
+
             GameCore gc = NewCore();
             for (int y = 5; y < 50; y++)
                 gc.GameMap.Access[30, y] = false;
             gc.GameMap.PrepareMap();
-
-            MapPosition[] path = gc.GameMap.FindPath(new MapPosition(20, 25), new MapPosition(40, 25));
-            Assert.Equal(new MapPosition(20, 25), path.First());
-            Assert.Equal(new MapPosition(40, 25), path.Last());
-            for (int i = 1; i < path.Length; i++)
-            {
-                Assert.True(gc.GameMap.Access[path[i].x, path[i].y]);
-                Assert.True(Math.Abs(path[i].x - path[i - 1].x) <= 1 && Math.Abs(path[i].y - path[i - 1].y) <= 1);
-            }
+            walkable(gc);
             Assert.Null(gc.GameMap.FindPath(new MapPosition(20, 25), new MapPosition(30, 25)));
 
             // two walls one field apart, and a wall field right before the end
@@ -181,13 +186,7 @@ namespace RoboEmpire.Tests
                 gc.GameMap.Access[25, y] = gc.GameMap.Access[27, y] = false;
             gc.GameMap.Access[39, 25] = false;
             gc.GameMap.PrepareMap();
-            path = gc.GameMap.FindPath(new MapPosition(20, 25), new MapPosition(40, 25));
-            Assert.Equal(new MapPosition(40, 25), path.Last());
-            for (int i = 1; i < path.Length; i++)
-            {
-                Assert.True(gc.GameMap.Access[path[i].x, path[i].y]);
-                Assert.True(Math.Abs(path[i].x - path[i - 1].x) <= 1 && Math.Abs(path[i].y - path[i - 1].y) <= 1);
-            }
+            walkable(gc);
 
             // the detour around a single wall field ends at the field behind it
             gc = NewCore();
